@@ -21,9 +21,9 @@ namespace Sellerix.Probability.RCAL.Tests
         private static readonly string Connection = Environment.GetEnvironmentVariable("REDIS") ?? "localhost:6379";
 
         /// <summary>
-        /// The database that the tests use.
+        /// The database that the tests use, through one connection.
         /// </summary>
-        private readonly IDatabase _redis = ConnectionMultiplexer.Connect(Connection).GetDatabase();
+        private static readonly IDatabase _redis = ConnectionMultiplexer.Connect(Connection).GetDatabase();
 
         /// <summary>
         /// Removes the cache's keys, so that versions start anew.
