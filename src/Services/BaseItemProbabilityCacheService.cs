@@ -107,8 +107,7 @@ namespace Sellerix.Probability.RCAL.Services
             // once.
             for (int i = 0; i < slotArea.DropSlotLimit.Limit.Value; i++)
             {
-                KeyValuePair<BaseItemIdLevel, double> keyValuePair = GetRandomProbabilityItem(slotArea.ProbabilityItems, sum);
-                result.Add(keyValuePair);
+                result.Add(GetRandomProbabilityItem(slotArea.ProbabilityItems, sum));
             }
             return result;
         }
@@ -119,8 +118,7 @@ namespace Sellerix.Probability.RCAL.Services
             // table, which may in turn open further containers.
             if (BaseItemProbabilityCache.Instance.ContainsKey(baseItemIdLevel.BaseItemId, redis))
             {
-                IEnumerable<BaseItemIdLevel> cache = Get(baseItemIdLevel.BaseItemId, redis);
-                foreach (BaseItemIdLevel item in cache)
+                foreach (BaseItemIdLevel item in Get(baseItemIdLevel.BaseItemId, redis))
                 {
                     yield return item;
                 }
